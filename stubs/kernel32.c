@@ -6,6 +6,7 @@
    Marshal.GetLastWin32Error. */
 #include <errno.h>
 #include <fcntl.h>
+#include <iconv.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -23,18 +24,12 @@ static char *utf8(const uint16_t *text)
 {
     size_t length = 0;
     while (text[length]) length++;
-    char *out = malloc(length * 3 + 1), *p = out;
-    for (size_t i = 0; i < length; i++) {
-        uint32_t c = text[i];
-        if (c >= 0xD800 && c < 0xDC00 && text[i + 1] >= 0xDC00 && text[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (text[++i] - 0xDC00);
-        if (c < 0x80) *p++ = c;
-        else if (c < 0x800) { *p++ = 0xC0 | c >> 6; *p++ = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { *p++ = 0xE0 | c >> 12; *p++ = 0x80 | (c >> 6 & 0x3F); *p++ = 0x80 | (c & 0x3F); }
-        else { *p++ = 0xF0 | c >> 18; *p++ = 0x80 | (c >> 12 & 0x3F); *p++ = 0x80 | (c >> 6 & 0x3F); *p++ = 0x80 | (c & 0x3F); }
-    }
-    *p = 0;
-    return out;
+    size_t in = length * 2, out = length * 3;
+    char *result = calloc(out + 1, 1), *source = (char *)text, *target = result;
+    iconv_t converter = iconv_open("UTF-8", "UTF-16LE");
+    iconv(converter, &source, &in, &target, &out);
+    iconv_close(converter);
+    return result;
 }
 
 /* A PE image: "MZ", and at e_lfanew (offset 0x3C) the signature "PE\0\0". */

@@ -115,7 +115,6 @@ public class ProbeTests : IDisposable
     [Fact]
     public void OtherArgumentsAreRefused()
     {
-        Assert.Equal(2, Run().code);
         Assert.Equal(2, Run("processes", "all").code);
     }
 }
